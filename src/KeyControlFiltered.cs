@@ -344,7 +344,7 @@ namespace KeyControl
 				// Device detection key is the same as Light#1.
 				// Since Light#1 actually has two roles as device detection and LED control,
 				// both functions are implemented in one class. 
-				case KeyControlDefinitions.KC_DEVICE_DETECTION :
+				case KeyDefs.KEY_DEVICE :
 					// Device detection is also passed to the filter, like a button or rotation
 					// input, before the unthinned device event is raised.
 					HandleButtonAndRotate(key, action, param);
@@ -353,18 +353,18 @@ namespace KeyControl
 							this.settledDeviceEvent,
 							new DeviceEventArgs(param));
 					break;
-				case KeyControlDefinitions.KC_BUTTON :
-				case KeyControlDefinitions.KC_ROTATE :
+				case KeyDefs.KEY_BUTTON :
+				case KeyDefs.KEY_ROTATE :
 				// The dummy key is only passed to the filter; HandleFilteredButtonEvent has no
 				// case for it, so it never reaches a subscriber.
-				case KeyControlDefinitions.KC_CURRENT_FILTER_DUMMY :
+				case KeyDefs.KEY_TIMER :
 					HandleButtonAndRotate(key, action, param);
 					break;
-				case KeyControlDefinitions.KC_LED :
+				case KeyDefs.KEY_LED :
 					if (settledLed1Event != null)
 						eventInvoker.InvokeEvent(
 							settledLed1Event,
-							new LedEventArgs(action == KeyControlDefinitions.KC_ON));
+							new LedEventArgs(action == KeyDefs.KEY_LED_ON));
 					break;
 				default :
 					break;
@@ -400,64 +400,64 @@ namespace KeyControl
 		{
 			switch(e.Key)
 			{
-				case KeyControlDefinitions.KC_BUTTON :
+				case KeyDefs.KEY_BUTTON :
 					switch( e.Param )
 					{
-						case KeyControlDefinitions.KC_BUTTON_1 :
+						case KeyDefs.KEY_BUTTON_1 :
 							this.HandleButtonEvent(
 								this.settledButton1Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_2 :
+						case KeyDefs.KEY_BUTTON_2 :
 							this.HandleButtonEvent(
 								this.settledButton2Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_3 :
+						case KeyDefs.KEY_BUTTON_3 :
 							this.HandleButtonEvent(
 								this.settledButton3Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_4 :
+						case KeyDefs.KEY_BUTTON_4 :
 							this.HandleButtonEvent(
 								this.settledButton4Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_5 :
+						case KeyDefs.KEY_BUTTON_5 :
 							this.HandleButtonEvent(
 								this.settledButton5Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_6 :
+						case KeyDefs.KEY_BUTTON_6 :
 							this.HandleButtonEvent(
 								this.settledButton6Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_7 :
+						case KeyDefs.KEY_BUTTON_7 :
 							this.HandleButtonEvent(
 								this.settledButton7Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_8 :
+						case KeyDefs.KEY_BUTTON_8 :
 							this.HandleButtonEvent(
 								this.settledButton8Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_9 :
+						case KeyDefs.KEY_BUTTON_9 :
 							this.HandleButtonEvent(
 								this.settledButton9Event,
 								sender,
 								new EventArgs());
 							break;
-						case KeyControlDefinitions.KC_BUTTON_10 :
+						case KeyDefs.KEY_BUTTON_10 :
 							this.HandleButtonEvent(
 								this.settledButton10Event,
 								sender,
@@ -467,16 +467,16 @@ namespace KeyControl
 							break;
 					}
 					break;
-				case KeyControlDefinitions.KC_ROTATE :
+				case KeyDefs.KEY_ROTATE :
 					switch (e.Action)
 					{
-						case KeyControlDefinitions.KC_ROTATE_RIGHT :
+						case KeyDefs.KEY_ROTATE_UP :
 							this.HandleRotateEvent(
 								this.settledRotateRightEvent,
 								sender,
 								new RotateEventArgs(e.Param));
 							break;
-						case KeyControlDefinitions.KC_ROTATE_LEFT :
+						case KeyDefs.KEY_ROTATE_DOWN :
 							this.HandleRotateEvent(
 								this.settledRotateLeftEvent,
 								sender,
