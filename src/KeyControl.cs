@@ -64,7 +64,7 @@ namespace KeyControl{
 				wrapper = new KeyModuleWrapper();
 				// Every hardware callback from the wrapper is queued on the single shared worker
 				// thread.
-				wrapper.OnCalledBack += new KeyModuleWrapper.KeyModuleCallBack(controlThread.InputKey);
+				wrapper.OnCalledBack = new KeyModuleWrapper.KeyModuleCallBack(controlThread.InputKey);
 			}
 			// Each instance keeps its own invoker, so events go to the Control passed to that
 			// instance.
