@@ -321,22 +321,28 @@ namespace KeyControl{
 			/// KEY_READを定期的に発行するスレッドを稼動する
 			/// </summary>
 			public void SetTimer(){
-				if(keyTimer.Users == 0u){
-					// The first user arrives while the worker may be in an untimed Monitor.Wait.
-					// The dummy key wakes it so it switches to the timed wait and starts producing
-					// ticks.
-					InputKey(0, 0, 0);
+				// The worker's lock is held until Users is raised, so the worker woken below
+				// cannot see zero users and go back to the untimed wait.
+				lock(this){
+					if(keyTimer.Users == 0u){
+						// The first user arrives while the worker may be in an untimed Monitor.Wait.
+						// The dummy key wakes it so it switches to the timed wait and starts producing
+						// ticks.
+						InputKey(0, 0, 0);
+					}
+					// The timer is enabled while Users is above zero. RestartTimer makes the first
+					// tick come one full period after this call.
+					keyTimer.Users++;
+					keyTimer.RestartTimer();
 				}
-				// The timer is enabled while Users is above zero. RestartTimer makes the first
-				// tick come one full period after this call.
-				keyTimer.Users++;
-				keyTimer.RestartTimer();
 			}
 			/// <summary>
 			/// キー入力スレッドを停止する
 			/// </summary>
 			public void CancelTimer(){
-				keyTimer.Users--;
+				lock(this){
+					keyTimer.Users--;
+				}
 			}
 
 			/// <summary>
