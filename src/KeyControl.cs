@@ -494,13 +494,10 @@ namespace KeyControl{
 				/// </summary>
 				/// <returns>経過している：<b>true</b></returns>
 				public bool IsTimerExpired(){
-					// Environment.TickCount is an int and can be negative. Near the top of its
-					// range the sum wraps. For example, prevTicks = int.MaxValue - 10 and period
-					// 50 give a negative sum. prevTicks is then reset to 0 before the comparison.
-					if(prevTicks + period < 0){
-						prevTicks = 0;
-					}
-					if(IsTimerEnabled() && prevTicks + period < Environment.TickCount){
+					// Environment.TickCount is an int and goes negative after about 24.9 days of
+					// uptime. The elapsed time is taken as a wrapping difference, so it stays
+					// right across the sign change.
+					if(IsTimerEnabled() && unchecked(Environment.TickCount - prevTicks) > period){
 						return true;
 					}else{
 						return false;
