@@ -284,9 +284,9 @@ namespace KeyControl{
 					threadExit = true;
 					// Setting threadExit alone would not end the worker while it sleeps in
 					// Monitor.Wait. Enqueuing a dummy key pulses it awake so the loop re-checks
-					// threadExit. Key 0 matches no case in ThreadEntry, so no event is raised for
+					// threadExit. KEY_NOP matches no case in ThreadEntry, so no event is raised for
 					// it.
-					InputKey(0, 0, 0);
+					InputKey(KeyDefs.KEY_NOP, 0, 0);
 					// Join blocks until ThreadEntry returns. This means callbacks may still run on
 					// the worker up to this point.
 					controlThread.Join();
@@ -328,7 +328,7 @@ namespace KeyControl{
 						// The first user arrives while the worker may be in an untimed Monitor.Wait.
 						// The dummy key wakes it so it switches to the timed wait and starts producing
 						// ticks.
-						InputKey(0, 0, 0);
+						InputKey(KeyDefs.KEY_NOP, 0, 0);
 					}
 					// The timer is enabled while Users is above zero. RestartTimer makes the first
 					// tick come one full period after this call.
@@ -406,33 +406,33 @@ namespace KeyControl{
 						// A steady stream of queued keys never reaches the timed wait. Without
 						// this check, ticks would stop while input keeps arriving.
 						if(keyTimer.IsTimerEnabled() && keyTimer.IsTimerExpired()){
-							RaiseKeyEvent(5, 0, 0);
+							RaiseKeyEvent(KeyDefs.KEY_TIMER, 0, 0);
 							keyTimer.RestartTimer();
 						}
 						if(keyQueue.Count > 0){
 							KeyInputArgs args = (KeyInputArgs)keyQueue.Dequeue();
-							// Only keys 1 to 4 are forwarded from the queue. Any other key,
-							// including the 0 used to wake the worker, is dequeued and dropped.
+							// Only KEY_DEVICE to KEY_LED are forwarded from the queue. Any other key,
+							// including the KEY_NOP used to wake the worker, is dequeued and dropped.
 							switch (args.Key){
-								case 1:
+								case KeyDefs.KEY_DEVICE:
 									RaiseKeyEvent(args.Key, args.Action, args.Param);
 									break;
-								case 2:
+								case KeyDefs.KEY_ROTATE:
 									RaiseKeyEvent(args.Key, args.Action, args.Param);
 									break;
-								case 3:
+								case KeyDefs.KEY_BUTTON:
 									RaiseKeyEvent(args.Key, args.Action, args.Param);
 									break;
-								case 4:
+								case KeyDefs.KEY_LED:
 									RaiseKeyEvent(args.Key, args.Action, args.Param);
 									break;
 							}
 						} else if(keyTimer.IsTimerEnabled()){
 							// Monitor.Wait returns false only when the period passes without a
-							// Pulse. That timeout is turned into a tick event, key 5. A Pulse from
+							// Pulse. That timeout is turned into a tick event, KEY_TIMER. A Pulse from
 							// InputKey returns true and just loops to drain the queue.
 							if(!Monitor.Wait(this, keyTimer.Period)){
-								RaiseKeyEvent(5, 0, 0);
+								RaiseKeyEvent(KeyDefs.KEY_TIMER, 0, 0);
 								keyTimer.RestartTimer();
 							}
 						} else {
