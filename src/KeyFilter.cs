@@ -402,7 +402,6 @@ namespace KeyControl
             {
                 if ((keyStatusTables[id].CheckAcceptance((id == effect) ?  inputP : inputR) != ACCEPT))
                 {
-                    keyStatusTables[id].CheckAcceptance((id == effect) ?  inputP : inputR);
                     return;
                 }
             }
