@@ -334,7 +334,7 @@ namespace KeyControl
 		}
 
 		/// <summary>
-		/// Only button, rotate, device-detection and the dummy key go through the thinning filter.
+		/// Only button, rotate, device-detection and the timer tick go through the thinning filter.
 		/// LED input is raised on every call, and unknown keys are dropped.
 		/// </summary>
 		protected override void HandleKeyInput(uint key, uint action, uint param)
@@ -355,7 +355,7 @@ namespace KeyControl
 					break;
 				case KeyDefs.KEY_BUTTON :
 				case KeyDefs.KEY_ROTATE :
-				// The dummy key is only passed to the filter; HandleFilteredButtonEvent has no
+				// The timer tick is only passed to the filter; HandleFilteredButtonEvent has no
 				// case for it, so it never reaches a subscriber.
 				case KeyDefs.KEY_TIMER :
 					HandleButtonAndRotate(key, action, param);
@@ -527,7 +527,7 @@ namespace KeyControl
 		}
 
 		/// <summary>
-		/// The class for event that is caused by pressing or releasing the power button.
+		/// The class for event that is caused by a device status report.
 		/// </summary>
 		public class DeviceEventArgs : System.EventArgs
 		{
@@ -540,9 +540,7 @@ namespace KeyControl
 			/// The constructor
 			/// </summary>
 			/// <param name="initDeviceStatus">
-			/// Can be one of KeyControlDefinitions.KC_KEY_UP or KC_KEY_DOWN.
-			/// KC_KEY_DOWN means the power button is pressed.
-			/// KC_KEY_UP means the power button is released.
+			/// Can be one of KeyDefs.KEY_DEVICE_OPENED, KEY_DEVICE_LOST or KEY_DEICEV_ERROR.
 			/// </param>
 			public DeviceEventArgs(uint initDeviceStatus)
 			{
